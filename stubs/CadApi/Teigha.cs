@@ -72,10 +72,15 @@ namespace Teigha.DatabaseServices
         {
             get
             {
-                LayerTableRecord _record = _records.FirstOrDefault(r => string.Equals(r.Name, name, StringComparison.OrdinalIgnoreCase));
+                LayerTableRecord _record = Find(name);
                 if (_record == null) throw new Teigha.Runtime.Exception("eKeyNotFound: " + name);
                 return new ObjectId(_record);
             }
+        }
+
+        internal LayerTableRecord Find(string name)
+        {
+            return _records.FirstOrDefault(r => string.Equals(r.Name, name, StringComparison.OrdinalIgnoreCase));
         }
 
         public IEnumerator<ObjectId> GetEnumerator() { return _records.Select(r => new ObjectId(r)).GetEnumerator(); }
@@ -180,7 +185,7 @@ namespace Teigha.DatabaseServices
             foreach (ObjectId _id in identifiers)
             {
                 string _name = ((LayerTableRecord)_id.Open(OpenMode.ForRead)).Name;
-                LayerTableRecord _existing = _owner._records.FirstOrDefault(r => string.Equals(r.Name, _name, StringComparison.OrdinalIgnoreCase));
+                LayerTableRecord _existing = _owner.Find(_name);
                 if (_existing != null) _existing.Name = _name;
                 else _owner._records.Add(new LayerTableRecord { Name = _name });
             }
