@@ -246,8 +246,9 @@ namespace AcLayerFilterImport
                                                         _LayerTableRecord.Close();
                                                     }
                                                 }
-                                                catch
+                                                catch (System.Exception ex)
                                                 {
+                                                    ToolMain.mInitialize._ed.WriteMessage("\n" + _newFilterRAMGroup.Name + ": Error during copy: " + ex.Message);
                                                 }
                                                 _newFilterRAM = _newFilterRAMGroup;
                                                 _NewCreatedHT.Add(_LFParentRAM, _newFilterRAM);
@@ -296,8 +297,10 @@ namespace AcLayerFilterImport
                                                     _LayerTableRecord.Close();
                                                 }
                                             }
-                                            catch
-                                            { }
+                                            catch (System.Exception ex)
+                                            {
+                                                ToolMain.mInitialize._ed.WriteMessage("\n" + _newFilterRAMGroupChild.Name + ": Error during copy: " + ex.Message);
+                                            }
                                             _newFilterRAMChild = _newFilterRAMGroupChild;
                                         }
                                         else
@@ -319,7 +322,16 @@ namespace AcLayerFilterImport
                                     {
                                         if (_newFilterRAMChild != null)
                                         {
-                                            if (_newFilterRAMChild.GetType() == typeof(LayerFilter))
+                                            // With a non-dynamic parent whose copy failed, the child is
+                                            // kept as a standalone top-level candidate, as further below.
+                                            if (_newFilterRAM == null)
+                                            {
+                                                if (!_NewCreatedHT.Contains(_groupLFFound[0]))
+                                                {
+                                                    _NewCreatedHT.Add(_groupLFFound[0], _newFilterRAMChild);
+                                                }
+                                            }
+                                            else if (_newFilterRAMChild.GetType() == typeof(LayerFilter))
                                             {
                                                 ((LayerFilter)_newFilterRAM).NestedFilters.Add((LayerFilter)_newFilterRAMChild);
                                             }
@@ -370,8 +382,10 @@ namespace AcLayerFilterImport
                                                             _LayerTableRecord.Close();
                                                         }
                                                     }
-                                                    catch
-                                                    { }
+                                                    catch (System.Exception ex)
+                                                    {
+                                                        ToolMain.mInitialize._ed.WriteMessage("\n" + _newFilterRAMGroupChild.Name + ": Error during copy: " + ex.Message);
+                                                    }
                                                     _newFilterRAMChild = _newFilterRAMGroupChild;
                                                 }
                                                 else
@@ -554,16 +568,17 @@ namespace AcLayerFilterImport
                     _Returns = false;
                     ToolMain.mInitialize._ed.WriteMessage("\nError during copy: " + ex.Message);
                 }
-                // Disposed outside a finally, so a non-Teigha exception skips this cleanup and the
-                // temp file delete.
-                _sourceDb.Dispose();
-                _Lock.Dispose();
-                try
+                finally
                 {
-                    System.IO.File.Delete(_TempDrawingName);
-                }
-                catch
-                {
+                    _sourceDb.Dispose();
+                    _Lock.Dispose();
+                    try
+                    {
+                        System.IO.File.Delete(_TempDrawingName);
+                    }
+                    catch
+                    {
+                    }
                 }
             }
            
@@ -902,22 +917,24 @@ namespace AcLayerFilterImport
                                     _FoundedLayerFilter = _ParentList[i] ;
                                 }
                             }
-                            // Entries are removed while the index still counts up, so about every
-                            // second root child stays; the catch hides index errors.
+                            // Every root child is taken off and then put back in its order; the
+                            // list keeps them, as _LF1 is now the root itself.
+                            List<LayerFilter> _RootChildren = new List<LayerFilter>();
                             int _Count = _LFRootNested.Count;
                             for (int a = 0; a < _Count; a++)
                             {
-                                LayerFilter _childLF = _LFRootNested[a];
+                                LayerFilter _childLF = _LFRootNested[0];
                                 try
                                 {
                                     _LFRootNested.Remove(_childLF);
+                                    _RootChildren.Add(_childLF);
                                 }
                                 catch { }
                             }
-                            _Count = _LF1.NestedFilters.Count;
+                            _Count = _RootChildren.Count;
                             for (int a = 0; a < _Count; a++)
                             {
-                                LayerFilter _childLF = _LF1.NestedFilters[a];
+                                LayerFilter _childLF = _RootChildren[a];
                                 try
                                 {
                                     _LFRootNested.Add(_childLF);

@@ -107,6 +107,16 @@ namespace AcLayerFilterImport.Tests
         }
 
         [Fact]
+        public void ImportKeepsTheChildOfAFilterThatCannotBeCopiedAtTheTop()
+        {
+            Database _db = Open(_Aktuell);
+            string[] _tempFiles = Directory.GetFiles(Path.GetTempPath(), "*.dwg");
+            Import(Write("quelle.dwg", "LAYER\tA", "FILTER\tLeer\t", "FILTER\tLeer/Kind\tNAME==\"A\""), "Ja");
+            Assert.Equal("LAYER\tA\nLAYER\tX\nFILTER\tTG\tNAME==\"X\"\nFILTER\tKind\tNAME==\"A\"\n", Saved(_db));
+            Assert.Equal(_tempFiles, Directory.GetFiles(Path.GetTempPath(), "*.dwg"));
+        }
+
+        [Fact]
         public void ImportWithNeinCopiesNoLayersAndKeepsOnlyKnownGroupMembers()
         {
             Database _db = Open(_Aktuell);

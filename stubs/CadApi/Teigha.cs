@@ -126,7 +126,8 @@ namespace Teigha.DatabaseServices
                 }
                 else if (_fields[0] == "FILTER" && _fields.Length == 3)
                 {
-                    AddAtPath(_fields[1], new LayerFilter { FilterExpression = _fields[2] });
+                    // A stored filter may hold no expression, as SaveAs writes it; only setting one is refused.
+                    AddAtPath(_fields[1], _fields[2].Length == 0 ? new LayerFilter() : new LayerFilter { FilterExpression = _fields[2] });
                 }
                 else if (_fields[0] == "GROUP" && _fields.Length == 3)
                 {
