@@ -308,10 +308,10 @@ namespace AcLayerFilterImport
                                             _newFilterRAMChild = null;
                                         }
                                     }
-                                    // Children whose parent is the root or dynamic are keyed under
-                                    // themselves; the Contains check prevents a duplicate-key
-                                    // exception on a repeated node.
-                                    if (_LFParentRAM == null || _LFParentRAM.DynamicallyGenerated)
+                                    // Children whose parent is the root or dynamic, or whose parent
+                                    // copy failed, are keyed under themselves; the Contains check
+                                    // prevents a duplicate-key exception on a repeated node.
+                                    if (_LFParentRAM == null || _LFParentRAM.DynamicallyGenerated || _newFilterRAM == null)
                                     {
                                         if (_groupLFFound[0] == null || !_NewCreatedHT.Contains(_groupLFFound[0]))
                                         {
@@ -322,16 +322,7 @@ namespace AcLayerFilterImport
                                     {
                                         if (_newFilterRAMChild != null)
                                         {
-                                            // With a non-dynamic parent whose copy failed, the child is
-                                            // kept as a standalone top-level candidate, as further below.
-                                            if (_newFilterRAM == null)
-                                            {
-                                                if (!_NewCreatedHT.Contains(_groupLFFound[0]))
-                                                {
-                                                    _NewCreatedHT.Add(_groupLFFound[0], _newFilterRAMChild);
-                                                }
-                                            }
-                                            else if (_newFilterRAMChild.GetType() == typeof(LayerFilter))
+                                            if (_newFilterRAMChild.GetType() == typeof(LayerFilter))
                                             {
                                                 ((LayerFilter)_newFilterRAM).NestedFilters.Add((LayerFilter)_newFilterRAMChild);
                                             }
