@@ -82,8 +82,6 @@ namespace AcLayerFilterImport
             // Walks the current drawing's filter tree and prints it indented; the counter is reset
             // first because RecurseLayerFilter only adds to it.
             LayerFilterTree _LFTree = ToolMain.mInitialize._db.LayerFilters;
-            LayerFilter _LFilter = _LFTree.Root;
-            LayerFilterCollection _LFilterNested = _LFilter.NestedFilters;
             _LayerFiltersExist = 0;
             RecurseLayerFilter(_LFTree.Root, 0);
         }
@@ -231,9 +229,7 @@ namespace AcLayerFilterImport
                                                 _newFilterRAMGroup.Name = _LFParentRAM.Name;
                                                 try
                                                 {
-                                                    LayerGroup currentLayer = _LFParentRAM as LayerGroup;
-                                                    LayerGroup _layercurrentLayerLG = currentLayer as LayerGroup;
-                                                    LayerCollection _ListLayerOfLG = _layercurrentLayerLG.LayerIds;
+                                                    LayerCollection _ListLayerOfLG = ((LayerGroup)_LFParentRAM).LayerIds;
                                                     foreach (ObjectId _LayerId in _ListLayerOfLG)
                                                     {
                                                         LayerTableRecord _LayerTableRecord = (LayerTableRecord)_Ta.GetObject(_LayerId, Teigha.DatabaseServices.OpenMode.ForRead);
@@ -284,9 +280,7 @@ namespace AcLayerFilterImport
                                             _newFilterRAMGroupChild.Name = _groupLFFound[0].Name;
                                             try
                                             {
-                                                LayerGroup currentLayer = _groupLFFound[0] as LayerGroup;
-                                                LayerGroup _layercurrentLayerLG = currentLayer as LayerGroup;
-                                                LayerCollection _ListLayerOfLG = _layercurrentLayerLG.LayerIds;
+                                                LayerCollection _ListLayerOfLG = ((LayerGroup)_groupLFFound[0]).LayerIds;
                                                 foreach (ObjectId _LayerId in _ListLayerOfLG)
                                                 {
                                                     LayerTableRecord _LayerTableRecord = (LayerTableRecord)_Ta.GetObject(_LayerId, Teigha.DatabaseServices.OpenMode.ForRead);
@@ -360,9 +354,7 @@ namespace AcLayerFilterImport
                                                     _newFilterRAMGroupChild.Name = _groupLFFound[a].Name;
                                                     try
                                                     {
-                                                        LayerGroup currentLayer = _groupLFFound[a] as LayerGroup;
-                                                        LayerGroup _layercurrentLayerLG = currentLayer as LayerGroup;
-                                                        LayerCollection _ListLayerOfLG = _layercurrentLayerLG.LayerIds;
+                                                        LayerCollection _ListLayerOfLG = ((LayerGroup)_groupLFFound[a]).LayerIds;
                                                         foreach (ObjectId _LayerId in _ListLayerOfLG)
                                                         {
                                                             LayerTableRecord _LayerTableRecord = (LayerTableRecord)_Ta.GetObject(_LayerId, Teigha.DatabaseServices.OpenMode.ForRead);
@@ -817,7 +809,6 @@ namespace AcLayerFilterImport
         {
             LayerFilterCollection _LFCol = _LF.NestedFilters;
             int _CountLFCol = _LFCol.Count;
-            IEnumerator _NestedFiltersEnumerator = _LFCol.GetEnumerator();
 
             for (int i = 0; i < _CountLFCol; i++)
             { 
@@ -841,8 +832,7 @@ namespace AcLayerFilterImport
            while (_NestedFiltersEnumerator.MoveNext())
             {
                 _LayerFiltersExist++;
-                object _object = _NestedFiltersEnumerator.Current;
-                LayerFilter _NestedFilter =( LayerFilter)_object;
+                LayerFilter _NestedFilter = (LayerFilter)_NestedFiltersEnumerator.Current;
                 string _lvl = "->";
                 for (int i = 0; i < _level; i++)
                 {
@@ -971,8 +961,7 @@ namespace AcLayerFilterImport
             while (_NestedFiltersEnumerator.MoveNext())
             {
 
-                object _object = _NestedFiltersEnumerator.Current;
-                LayerFilter _NestedFilter = (LayerFilter)_object; 
+                LayerFilter _NestedFilter = (LayerFilter)_NestedFiltersEnumerator.Current;
                 // Names are compared case-insensitively. When several match, the last one visited
                 // wins, and children of a matching node are not searched.
                 if (_NestedFilter.Name.ToUpper() == _Name.ToUpper())
