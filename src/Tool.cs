@@ -110,7 +110,7 @@ namespace AcLayerFilterImport
                 _ImportLayer = true;
             }
             bool _Returns = false;
-            if (System.IO.File.Exists(Convert.ToString(fileName)) == true)
+            if (System.IO.File.Exists(fileName) == true)
             {
                 // The source file is copied under a random name in the temp folder and read from
                 // there, so the original file is opened by this code only for the copy. The copy
@@ -686,7 +686,7 @@ namespace AcLayerFilterImport
             {
                 // Random draws with the clock as seed, so two calls in the same tick give the same
                 // name.
-                int tmpIndex = (rdm).Next(_tick, _tick2);
+                int tmpIndex = rdm.Next(_tick, _tick2);
                 _Returns += strPassChars.Substring(tmpIndex - _tick, 1);
             }
             //return final value
